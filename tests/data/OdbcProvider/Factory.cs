@@ -1,0 +1,1 @@
+namespace ZalnoNo.Data.Odbc { public class OPLFactory { } }

@@ -1,0 +1,1 @@
+namespace ZalnoNo.Data.Virtuoso { public class VirtuosoClientFactory { } }
