@@ -273,7 +273,7 @@ namespace Virtuoso.Hosting.Internal
             permissionSet.AddPermission(new EnvironmentPermission(PermissionState.Unrestricted));
 
             // Permits outgoing network connections to any host.
-            permissionSet.AddPermission(new SocketPermission(NetworkAccess.Connect, TransportType.All, "*", SocketPermission.AnyPort));
+            permissionSet.AddPermission(new SocketPermission(NetworkAccess.Connect, TransportType.All, "*", SocketPermission.AllPorts));
             permissionSet.AddPermission(new WebPermission(NetworkAccess.Connect, new Regex(".*")));
             permissionSet.AddPermission(new DnsPermission(PermissionState.Unrestricted));
             permissionSet.AddPermission(new SmtpPermission(PermissionState.Unrestricted));

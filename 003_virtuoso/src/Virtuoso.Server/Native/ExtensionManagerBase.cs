@@ -124,7 +124,8 @@ namespace Virtuoso.Hosting.Internal
             }
 
             var assembly = typeof(BootLoader).Assembly;
-            var strongName = assembly.Evidence.GetHostEvidence<StrongName>();
+            var assemblyName = assembly.GetName();
+            var strongName = new StrongName(new StrongNamePublicKeyBlob(assemblyName.GetPublicKey()), assemblyName.Name, assemblyName.Version);
             var policy = CreatePolicyForDomain(trustLevel, domainName);
 
             var domainSetup = new AppDomainSetup()
@@ -136,7 +137,6 @@ namespace Virtuoso.Hosting.Internal
                 DisallowBindingRedirects = policy.DisallowBindingRedirects,
                 DisallowCodeDownload = policy.DisallowCodeDownload,
                 DisallowPublisherPolicy = policy.DisallowPublisherPolicy,
-                DynamicBase = policy.DynamicBase,
                 LicenseFile = policy.LicenseFile,
                 PrivateBinPath = policy.PrivateBinPath,
                 PrivateBinPathProbe = policy.PrivateBinPathProbe ? "true" : null,
@@ -144,6 +144,10 @@ namespace Virtuoso.Hosting.Internal
                 ShadowCopyFiles = policy.ShadowCopyFiles ? "true" : null,
                 LoaderOptimization = LoaderOptimization.MultiDomainHost
             };
+            if (policy.DynamicBase != null)
+            {
+                domainSetup.DynamicBase = policy.DynamicBase;
+            }
 
             if (policy.PermissionSet == null)
             {
@@ -313,7 +317,7 @@ namespace Virtuoso.Hosting.Internal
                 }
 
                 _instances.Remove(domainName);
-                bootLoader.Dispose();
+                ((IDisposable)bootLoader).Dispose();
 
                 try
                 {
@@ -564,6 +568,19 @@ namespace Virtuoso.Hosting.Internal
                 return assembly.FullName;
             }
 
+            // Starts the extensions that a load added to the container; each starts once
+            [SecurityCritical]
+            void StartNewExtensions()
+            {
+                foreach (var export in _container.GetExports<TExt, TExtMeta>())
+                {
+                    if (_hostProxy.CanAddExtension(export.Metadata) && _startedExtensions.Add(export.Value))
+                    {
+                        _hostProxy.AddExtension(export.Value);
+                    }
+                }
+            }
+
             // The boot loader MUST live forever; override the default lease
             [SecurityCritical]
             public override object InitializeLifetimeService()
@@ -578,6 +595,7 @@ namespace Virtuoso.Hosting.Internal
             AggregateCatalog _catalog;
             CompositionContainer _container;
             bool _canUnload;
+            HashSet<TExt> _startedExtensions = new HashSet<TExt>();
 
             #endregion
 
