@@ -157,6 +157,33 @@ namespace VirtuosoHost
 
         static void Request(HostingEntry hosting, string[] words)
         {
+            string method = words[1], url = words.Length > 2 ? words[2] : "/";
+            byte[] body = Encoding.UTF8.GetBytes(words.Length > 3 ? words[3] : "");
+            int query = url.IndexOf('?');
+            string path = query < 0 ? url : url.Substring(0, query);
+            string application = "/" + path.Split('/')[1];
+            string root = Directory.GetCurrentDirectory();
+            var serverVars = new NameValueCollection
+            {
+                { "REQUEST_METHOD", method }, { "SCRIPT_NAME", path }, { "QUERY_STRING", query < 0 ? "" : url.Substring(query + 1) },
+                { "REQUEST_URI", url }, { "SERVER_PROTOCOL", "HTTP/1.1" }, { "REMOTE_ADDR", "127.0.0.1" }, { "SERVER_ADDR", "127.0.0.1" },
+                { "SERVER_PORT", "8890" }, { "PATH_INFO", "" }, { "PATH_TRANSLATED", root + path }, { "DOCUMENT_ROOT", root },
+                { "__VIRT_APP_LPATH", application }, { "__VIRT_APP_PPATH", application },
+            };
+            var headers = new WebHeaderCollection { { "Host", "localhost:8890" } };
+            if (body.Length > 0)
+            {
+                headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                headers.Add("Content-Length", body.Length.ToString(CultureInfo.InvariantCulture));
+            }
+            string statusLine;
+            WebHeaderCollection responseHeaders;
+            object content = Server.Unbox(hosting.HandleRequest(method + " " + url + " HTTP/1.1", headers, serverVars, body, out statusLine, out responseHeaders));
+            Console.WriteLine(statusLine);
+            foreach (string name in responseHeaders)
+                Console.WriteLine(name + ": " + responseHeaders[name]);
+            Console.WriteLine();
+            Console.WriteLine(content as string ?? Encoding.UTF8.GetString((byte[])content));
         }
     }
 }

@@ -1,12 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// A folder laid out as a Virtuoso server's: the host's stand-in, the hosting library and the sample
-    /// extensions beside it, Env.Extension.dll in the folder that $VIRTUOSO_EXTENSIONS names.
+    /// A folder laid out as a Virtuoso server's: the host's stand-in, the hosting library (beside it, or in
+    /// a private GAC) and the sample extensions beside it, Env.Extension.dll in the folder that
+    /// $VIRTUOSO_EXTENSIONS names, and the web application under app/.
     /// </summary>
     public sealed class ServerFolder : IDisposable
     {
@@ -14,16 +16,28 @@ namespace Tests
         public readonly MonoConfig Config = new MonoConfig();
         public readonly string Root;
 
-        public ServerFolder()
+        public ServerFolder(bool libraryInGac = false)
         {
             Root = Path.Combine(Config.Root, "server");
             var extensions = Path.Combine(Config.Root, "extensions");
-            Directory.CreateDirectory(Root);
+            Directory.CreateDirectory(Path.Combine(Root, "app"));
             Directory.CreateDirectory(extensions);
-            foreach (var file in new[] { "VirtuosoHost.exe", "VirtuosoHost.exe.config", "Virtuoso.Hosting.dll", "Sample.Extension.dll", "Second.dll" })
+            foreach (var file in new[] { "VirtuosoHost.exe", "VirtuosoHost.exe.config", "Sample.Extension.dll", "Second.dll", "Virtuoso.Hosting.dll" })
                 File.Copy(Path.Combine(Bin, file), Path.Combine(Root, file));
             File.Copy(Path.Combine(Bin, "Env.Extension.dll"), Path.Combine(extensions, "Env.Extension.dll"));
+            File.Copy(Path.Combine(Bin, "WebApp", "Default.aspx"), Path.Combine(Root, "app", "Default.aspx"));
             Config.Environment["VIRTUOSO_EXTENSIONS"] = extensions;
+            if (libraryInGac)
+            {
+                var gac = Path.Combine(Config.Root, "gac");
+                using (var gacutil = Process.Start(new ProcessStartInfo("gacutil", "-i " + Path.Combine(Root, "Virtuoso.Hosting.dll") + " -root " + Path.Combine(gac, "lib")) { UseShellExecute = false }))
+                {
+                    gacutil.WaitForExit();
+                    Assert.Equal(0, gacutil.ExitCode);
+                }
+                File.Delete(Path.Combine(Root, "Virtuoso.Hosting.dll"));
+                Config.Environment["MONO_GAC_PREFIX"] = gac;
+            }
         }
 
         /// <summary>Runs the server on the statements; returns all it printed.</summary>

@@ -235,7 +235,9 @@ namespace Virtuoso.Hosting.Web
 
 			public override string MapPath (string path)
 			{
-				return HostingEnvironment.MapPath(path);
+				string appPath = HostingEnvironment.ApplicationVirtualPath.TrimEnd ('/');
+				string inApp = path.Length > appPath.Length ? path.Substring (appPath.Length + 1) : String.Empty;
+				return Path.Combine (HostingEnvironment.ApplicationPhysicalPath, inApp.Replace ('/', Path.DirectorySeparatorChar));
 			}
 
 			public override void SendStatus (int statusCode, string statusDescription)
