@@ -48,8 +48,30 @@ namespace Tests
             return output;
         }
 
+        /// <summary>
+        /// Runs statements, each followed by what it must print: null for nothing checked, a text
+        /// ending in … for its start.
+        /// </summary>
+        public string RunAndExpect(params string[] statementsAndResults)
+        {
+            var statements = new string[statementsAndResults.Length / 2];
+            for (int i = 0; i < statements.Length; i++)
+                statements[i] = statementsAndResults[2 * i];
+            var output = Run(statements);
+            int line = 0;
+            for (int i = 0; i < statements.Length; i++)
+            {
+                var expected = statementsAndResults[2 * i + 1];
+                if (expected != null && expected.EndsWith("…"))
+                    Assert.StartsWith(expected.TrimEnd('…'), Result(output, statements[i], ref line));
+                else if (expected != null)
+                    Assert.Equal(expected, Result(output, statements[i], ref line));
+            }
+            return output;
+        }
+
         /// <summary>What the server printed for a statement: the line after it, looked for from a line on.</summary>
-        public static string Result(string output, string statement, ref int from)
+        static string Result(string output, string statement, ref int from)
         {
             var lines = output.Split('\n');
             from = Array.IndexOf(lines, "SQL> " + statement, from) + 1;
@@ -76,32 +98,10 @@ namespace Tests
             _server.Dispose();
         }
 
-        /// <summary>
-        /// Runs statements, each followed by what it must print: null for nothing checked, a text
-        /// ending in … for its start.
-        /// </summary>
-        internal static string RunAndExpect(ServerFolder server, params string[] statementsAndResults)
-        {
-            var statements = new string[statementsAndResults.Length / 2];
-            for (int i = 0; i < statements.Length; i++)
-                statements[i] = statementsAndResults[2 * i];
-            var output = server.Run(statements);
-            int line = 0;
-            for (int i = 0; i < statements.Length; i++)
-            {
-                var expected = statementsAndResults[2 * i + 1];
-                if (expected != null && expected.EndsWith("…"))
-                    Assert.StartsWith(expected.TrimEnd('…'), ServerFolder.Result(output, statements[i], ref line));
-                else if (expected != null)
-                    Assert.Equal(expected, ServerFolder.Result(output, statements[i], ref line));
-            }
-            return output;
-        }
-
         [Fact]
         public void StartLoadsExtensionsAndConvertsEachKind()
         {
-            var output = RunAndExpect(_server,
+            var output = _server.RunAndExpect(
                 "net_gc()", "NULL",
                 "appdomain_stop()", "NULL",
                 "env_domain()", "all",
@@ -126,7 +126,7 @@ namespace Tests
         [Fact]
         public void LoadAssemblyStartsNewExtensionsOnceInTheNamedDomain()
         {
-            RunAndExpect(_server,
+            _server.RunAndExpect(
                 "net_load_assembly('Second')", SecondName,
                 "second_hello('you')", "hello you from all",
                 "sample_add(1, 2)", "3",
@@ -144,7 +144,7 @@ namespace Tests
         [Fact]
         public void UnloadDomainUndefinesItsFunctions()
         {
-            RunAndExpect(_server,
+            _server.RunAndExpect(
                 "net_load_assembly('Second', 'other')", SecondName,
                 "second_hello('you')", "hello you from other",
                 "net_unload_domain('other')", "NULL",
@@ -157,7 +157,7 @@ namespace Tests
         public void DefaultTrustLevelRefusesFullyTrustedDomains()
         {
             File.Delete(Path.Combine(_server.Root, "VirtuosoHost.exe.config"));
-            var output = RunAndExpect(_server,
+            var output = _server.RunAndExpect(
                 "env_domain()", Undefined + "env_domain",
                 "net_load_assembly('Second')", string.Format(LoadError, "System.Security.SecurityException"),
                 "net_load_assembly('Second', '$self')", SecondName,

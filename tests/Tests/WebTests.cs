@@ -19,7 +19,7 @@ namespace Tests
         {
             using (var server = new ServerFolder(libraryInGac: true))
             {
-                var output = HostTests.RunAndExpect(server,
+                var output = server.RunAndExpect(
                     "http GET /app/Default.aspx?name=joe", OK,
                     "http POST /app/Default.aspx field=hello", OK);
                 Assert.Contains(Page(1, "joe", "/app/Default.aspx"), output);
@@ -32,7 +32,7 @@ namespace Tests
         {
             using (var server = new ServerFolder(libraryInGac: true))
             {
-                var output = HostTests.RunAndExpect(server,
+                var output = server.RunAndExpect(
                     "appdomain_map('/vpath', '" + Path.Combine(server.Root, "app") + "')", "NULL",
                     "http GET /vpath/Default.aspx?name=v1", OK,
                     "http GET /app/Default.aspx?name=a1", OK,
@@ -67,7 +67,7 @@ namespace Tests
         {
             using (var server = new ServerFolder())
             {
-                HostTests.RunAndExpect(server,
+                server.RunAndExpect(
                     "dba off", null,
                     "appdomain_map('/x', '/y')", "*** Error 42000: IL001: System.UnauthorizedAccessException in appdomain_map: …",
                     "dba on", null,
