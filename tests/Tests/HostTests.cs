@@ -8,7 +8,7 @@ namespace Tests
     /// <summary>
     /// A folder laid out as a Virtuoso server's: the host's stand-in, the hosting library (beside it, or in
     /// a private GAC) and the sample extensions beside it, Env.Extension.dll in the folder that
-    /// $VIRTUOSO_EXTENSIONS names, and the web application under app/.
+    /// $VIRTUOSO_EXTENSIONS names, and the web application under app/ (with a page in app/sub/).
     /// </summary>
     public sealed class ServerFolder : IDisposable
     {
@@ -26,6 +26,8 @@ namespace Tests
                 File.Copy(Path.Combine(Bin, file), Path.Combine(Root, file));
             File.Copy(Path.Combine(Bin, "Env.Extension.dll"), Path.Combine(extensions, "Env.Extension.dll"));
             File.Copy(Path.Combine(Bin, "WebApp", "Default.aspx"), Path.Combine(Root, "app", "Default.aspx"));
+            Directory.CreateDirectory(Path.Combine(Root, "app", "sub"));
+            File.Copy(Path.Combine(Bin, "WebApp", "sub", "Info.aspx"), Path.Combine(Root, "app", "sub", "Info.aspx"));
             Config.Environment["VIRTUOSO_EXTENSIONS"] = extensions;
             if (libraryInGac)
             {

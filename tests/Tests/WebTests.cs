@@ -21,9 +21,11 @@ namespace Tests
             {
                 var output = server.RunAndExpect(
                     "http GET /app/Default.aspx?name=joe", OK,
-                    "http POST /app/Default.aspx field=hello", OK);
+                    "http POST /app/Default.aspx field=hello", OK,
+                    "http GET /app/sub/Info.aspx", OK);
                 Assert.Contains(Page(1, "joe", "/app/Default.aspx"), output);
                 Assert.Contains(Page(2, "", "/app/Default.aspx", "hello"), output);
+                Assert.Contains("path=/app/sub/Info.aspx\napplication=/app\n", output);
             }
         }
 

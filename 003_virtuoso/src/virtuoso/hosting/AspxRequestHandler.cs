@@ -46,7 +46,7 @@ namespace Virtuoso.Hosting.Web
 
 		public System.Web.Hosting.IRegisteredObject CreateRegisteredObject (Type type)
 		{
-			return Manager.CreateObject (AppID, type, VirtualPath, PhysicalPath, true, true);
+			return Manager.CreateObject (AppID, type, VirtualPath == "/" ? VirtualPath : VirtualPath.TrimEnd ('/'), PhysicalPath, true, true);
 		}
 
 		private AspxHost GetHost (bool create)

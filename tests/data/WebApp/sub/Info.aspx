@@ -1,0 +1,3 @@
+<%@ Page Language="C#" %>
+path=<%= Request.Path %>
+application=<%= Request.ApplicationPath %>
