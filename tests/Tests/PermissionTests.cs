@@ -121,5 +121,19 @@ namespace Tests
 
             Assert.Same(HostSecurity.Level2Permissions, HostSecurity.DefaultPermissions);
         }
+
+        [Fact]
+        public void SandboxesReadButDoNotWriteTheServersFolder()
+        {
+            var extensionManager = typeof(HostSecurity).Assembly.GetType("Virtuoso.Hosting.Internal.ExtensionManager");
+            var mediumTrust = (PermissionSet)extensionManager.GetMethod("GetBuiltInPermissionSet").Invoke(null, new object[] { CodeTrustLevel.MediumTrust });
+
+            foreach (var set in new[] { mediumTrust, HostSecurity.Level2Permissions })
+            {
+                var fileIO = (FileIOPermission)set.GetPermission(typeof(FileIOPermission));
+                Assert.Contains(AppDomain.CurrentDomain.BaseDirectory, fileIO.GetPathList(FileIOPermissionAccess.Read));
+                Assert.Null(fileIO.GetPathList(FileIOPermissionAccess.Write));
+            }
+        }
     }
 }

@@ -363,7 +363,7 @@ namespace Virtuoso.Hosting.Security
             //
             FileIOPermission fileIOPermission = new FileIOPermission(PermissionState.None);
             fileIOPermission.AllLocalFiles = FileIOPermissionAccess.Read | FileIOPermissionAccess.PathDiscovery;
-            fileIOPermission.AddPathList(FileIOPermissionAccess.AllAccess, AppDomain.CurrentDomain.BaseDirectory);
+            fileIOPermission.AddPathList(FileIOPermissionAccess.Read | FileIOPermissionAccess.PathDiscovery, AppDomain.CurrentDomain.BaseDirectory);
             permissions.AddPermission(fileIOPermission);
 
             //

@@ -247,10 +247,10 @@ namespace Virtuoso.Hosting.Internal
             // Allows registration of a TypeDescriptionProvider for a given type.
             permissionSet.AddPermission(new TypeDescriptorPermission(PermissionState.Unrestricted));
 
-            // Enables File I/O access 
+            // Enables File I/O access to read; the base directory, where the permission sets are read from, is not writable
             var fileIO = new FileIOPermission(PermissionState.None);
             fileIO.AllLocalFiles = fileIO.AllFiles = FileIOPermissionAccess.PathDiscovery | FileIOPermissionAccess.Read;
-            fileIO.AddPathList(FileIOPermissionAccess.AllAccess, AppDomain.CurrentDomain.BaseDirectory);
+            fileIO.AddPathList(FileIOPermissionAccess.PathDiscovery | FileIOPermissionAccess.Read, AppDomain.CurrentDomain.BaseDirectory);
             permissionSet.AddPermission(fileIO);
 
             // Enables Isolated Storage File access for User scope.
