@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using Virtuoso.Hosting.Security;
 using Xunit;
 
 namespace Tests
@@ -165,6 +168,33 @@ namespace Tests
                 "net_load_assembly('Second', '$self')", SecondName,
                 "second_hello('you')", "hello you from VirtuosoHost.exe");
             Assert.Contains("[Error] Unable to start the .NET hosting: The application domain 'all' would receive full trust.", output);
+        }
+
+        /// <summary>The context a binder's dynamic object makes for a call: the function's name and its arguments.</summary>
+        public sealed class Call
+        {
+            public Call(string name, object[] arguments)
+            {
+            }
+        }
+
+        [Fact]
+        public void DynamicObjectsOfTwoBindersCallEachItsOwnFunction()
+        {
+            var binderType = typeof(HostSecurity).Assembly.GetType("Virtuoso.Hosting.Internal.FunctionBinder`2").MakeGenericType(typeof(Call), typeof(object));
+            var objects = new List<object>();
+            foreach (var result in new[] { "first", "second" })
+            {
+                var binder = Activator.CreateInstance(binderType, new object[] { null });
+                var functions = (Dictionary<string, Func<Call, object>>)binderType.GetField("_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(binder);
+                functions.Add("name", call => result);
+                objects.Add(binderType.GetMethod("CreateDynamicInstance", Type.EmptyTypes).Invoke(binder, null));
+            }
+
+            var results = new List<object>();
+            foreach (dynamic binderObject in objects)
+                results.Add(binderObject.name());
+            Assert.Equal(new object[] { "first", "second" }, results);
         }
     }
 }

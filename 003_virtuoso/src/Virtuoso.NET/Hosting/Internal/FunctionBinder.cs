@@ -171,7 +171,7 @@ namespace Virtuoso.Hosting.Internal
                 expr = Expression.New(ctor, Expression.Constant(binder.Name), expr);
                 
                 expr = Expression.Invoke(Expression.Constant(function), expr);
-                BindingRestrictions restrictions = BindingRestrictions.GetTypeRestriction(Expression, typeof(FunctionBinderDynObject<TContext, TReturn>));
+                BindingRestrictions restrictions = BindingRestrictions.GetInstanceRestriction(Expression, instance);
                 return new DynamicMetaObject(expr, restrictions);
             }
         }
