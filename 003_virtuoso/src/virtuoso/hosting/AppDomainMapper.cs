@@ -69,12 +69,8 @@ namespace Virtuoso.Hosting.Web
 		public IRequestHandler GetHandler (RequestData request)
 		{
 			String path = request.ServerVars["__VIRT_APP_LPATH"];
-			if (!_app_map.ContainsKey (path)) {
-				lock (_lock) {
-					if (_app_map.ContainsKey (path)) {
-						return _app_map[path];
-					}
-
+			lock (_lock) {
+				if (!_app_map.ContainsKey (path)) {
 					String root = request.ServerVars["DOCUMENT_ROOT"];
 					String ppath = request.ServerVars["__VIRT_APP_PPATH"];
 					ppath = System.IO.Path.GetFullPath(System.IO.Path.Combine (root, "." + ppath));
@@ -85,8 +81,8 @@ namespace Virtuoso.Hosting.Web
 
 					_app_map[path] = CreateHandler (vpath, ppath);
 				}
+				return _app_map[path];
 			}
-			return _app_map[path];
 		}
 
 		static string VPathToKey (String vpath)
