@@ -105,7 +105,7 @@ namespace Virtuoso.Hosting.Web
             // Process the request in the app domain
             if (host != null)
             {
-                AspDotNetHost.Handle(request);
+                host.Handle(request);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Virtuoso.Hosting.Web
                 HostingEnvironment.UnregisterObject(this);
             }
 
-            public static void Handle(RequestData request)
+            public void Handle(RequestData request)
             {
                 request.Dump();
                 AspDotNetRequest workerRequest = new AspDotNetRequest(request);
