@@ -196,6 +196,7 @@ namespace Virtuoso.Hosting.Security
             private VirtuosoServer _server;
             private AggregateCatalog _catalog;
             private CompositionContainer _container;
+            private HashSet<IVirtuosoExtension> _startedPlugins = new HashSet<IVirtuosoExtension>();
 
             public BootLoader ()
             {
@@ -273,7 +274,10 @@ namespace Virtuoso.Hosting.Security
                             new ReflectionPermission(ReflectionPermissionFlag.MemberAccess).Assert();
                             extension = export.Value;
                             CodeAccessPermission.RevertAssert();
-                            extension.Startup();
+                            if (_startedPlugins.Add(extension))
+                            {
+                                extension.Startup();
+                            }
                         }
                         catch (Exception ex)
                         {
