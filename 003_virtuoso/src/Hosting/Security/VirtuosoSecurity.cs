@@ -390,7 +390,7 @@ namespace Virtuoso.Hosting.Security
             //
             // SocketPermission
             //
-            permissions.AddPermission(new SocketPermission(NetworkAccess.Connect, TransportType.All, "*", -1));
+            permissions.AddPermission(new SocketPermission(NetworkAccess.Connect, TransportType.All, "*", SocketPermission.AllPorts));
 
             //
             // WebRequestPermission (restricted)
