@@ -7,7 +7,7 @@ namespace Virtuoso.Hosting.Internal
 {
   internal sealed class SqlFunctionRegistration : IDisposable
   {
-    private INativeMethods _m;
+    private INativeMethods _methods;
     private string _name;
     private IntPtr _c_name;
     private Func<SqlFunctionContext, Object> _handler;
@@ -18,7 +18,7 @@ namespace Virtuoso.Hosting.Internal
     private SqlFunctionRegistration(
       INativeMethods methods, string name, Func<SqlFunctionContext, Object> handler)
     {
-      _m = methods;
+      _methods = methods;
       _name = name;
       _c_name = Marshal.StringToHGlobalAnsi(name);
       _handler = handler;
@@ -43,7 +43,7 @@ namespace Virtuoso.Hosting.Internal
         {
           if (_bound)
             {
-              _m.Bif_define(_c_name, IntPtr.Zero, null);
+              _methods.Bif_define(_c_name, IntPtr.Zero, null);
               _bound = false;
             }
 
@@ -67,34 +67,34 @@ namespace Virtuoso.Hosting.Internal
 
           if (str != null)
             {
-              return _m.Box_string(str);
+              return _methods.Box_string(str);
             }
 
           if (result is long)
             {
-              return _m.Box_num((long)result);
+              return _methods.Box_num((long)result);
             }
 
           if (result is double)
             {
-              return _m.Box_double((double)result);
+              return _methods.Box_double((double)result);
             }
 
           var bytes = result as byte[];
 
           if (bytes != null)
             {
-              return _m.Box_binary(bytes);
+              return _methods.Box_binary(bytes);
             }
         }
       catch (Exception e)
         {
-          _m.Sqlr_new_error("42000",
+          _methods.Sqlr_new_error("42000",
             SR.Untranslated("IL001: {0} in {1}: {2}",
                             e.GetType().ToString(), _name, e.Message));
         }
 
-      return _m.Box_db_null();
+      return _methods.Box_db_null();
     }
 
     [SecurityCritical]
@@ -114,7 +114,7 @@ namespace Virtuoso.Hosting.Internal
         {
           new ReflectionPermission(ReflectionPermissionFlag.MemberAccess).Assert();
 
-          registration._m.Bif_define(
+          registration._methods.Bif_define(
             registration._c_name,
             Marshal.GetFunctionPointerForDelegate(registration._wrapper),
             type);
@@ -155,48 +155,48 @@ namespace Virtuoso.Hosting.Internal
       public override int ArgumentCount
       {
         [SecuritySafeCritical]
-        get { return _reg._m.Box_elements(_args); }
+        get { return _reg._methods.Box_elements(_args); }
       }
 
       [SecuritySafeCritical]
       public override bool IsNull(int argumentIndex)
       {
-        return _reg._m.Bif_is_null_arg(
+        return _reg._methods.Bif_is_null_arg(
           _qst, _args, argumentIndex, _reg._c_name);
       }
 
       [SecuritySafeCritical]
       public override long LongArgument(int argumentIndex)
       {
-        return _reg._m.Bif_long_arg(
+        return _reg._methods.Bif_long_arg(
           _qst, _args, argumentIndex, _reg._c_name);
       }
 
       [SecuritySafeCritical]
       public override double DoubleArgument(int argumentIndex)
       {
-        return _reg._m.Bif_double_arg(
+        return _reg._methods.Bif_double_arg(
           _qst, _args, argumentIndex, _reg._c_name);
       }
 
       [SecuritySafeCritical]
       public override string StringArgument(int argumentIndex)
       {
-        return _reg._m.Bif_string_arg(
+        return _reg._methods.Bif_string_arg(
           _qst, _args, argumentIndex, _reg._c_name);
       }
 
       [SecuritySafeCritical]
       public override byte[] BytesArgument(int argumentIndex)
       {
-        return _reg._m.Bif_binary_arg(
+        return _reg._methods.Bif_binary_arg(
           _qst, _args, argumentIndex, _reg._c_name);
       }
 
       [SecuritySafeCritical]
       public override void CheckDba()
       {
-        _reg._m.Bif_check_dba(_qst, _reg._c_name);
+        _reg._methods.Bif_check_dba(_qst, _reg._c_name);
       }
     }
   }

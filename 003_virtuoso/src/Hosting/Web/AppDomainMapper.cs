@@ -16,7 +16,7 @@ namespace Virtuoso.Hosting.Web
 		[System.Security.SecurityCritical]
 		public void Startup (INativeMethods methods)
 		{
-			_m = methods;
+			_methods = methods;
 		}
 
 		[System.Security.SecurityCritical]
@@ -101,9 +101,9 @@ namespace Virtuoso.Hosting.Web
 				map = new AspxRequestHandler (vpath, ppath);
 				map.Start ();
 			} catch (Exception e) {
-				_m.Server_logmsg (LogLevel.Error, SR.Untranslated ("Unable to start the Web Application in {0}", ppath));
-				_m.Server_logmsg (LogLevel.Error, SR.Untranslated ("  Reason: {0}", e.Message));
-				_m.Server_logmsg (LogLevel.Error, SR.Untranslated ("  Please correct and restart the server."));
+				_methods.Server_logmsg (LogLevel.Error, SR.Untranslated ("Unable to start the Web Application in {0}", ppath));
+				_methods.Server_logmsg (LogLevel.Error, SR.Untranslated ("  Reason: {0}", e.Message));
+				_methods.Server_logmsg (LogLevel.Error, SR.Untranslated ("  Please correct and restart the server."));
 				map = new StubHandler (vpath, ppath);
 				map.Start ();
 			}
@@ -112,6 +112,6 @@ namespace Virtuoso.Hosting.Web
 
 		object _lock = new object ();
 		Dictionary<String, IRequestHandler> _app_map;
-		INativeMethods _m;
+		INativeMethods _methods;
 	}
 }

@@ -13,8 +13,8 @@ namespace Virtuoso.Hosting.Web
 	{
 		public Connection (INativeMethods methods)
 		{
-			_m = methods;
-			_ret_data = _m.Strses_allocate ();
+			_methods = methods;
+			_ret_data = _methods.Strses_allocate ();
 			_statusLine = "HTTP/1.1 200 OK";
 			_responseHeaders = new WebHeaderCollection ();
 		}
@@ -32,12 +32,12 @@ namespace Virtuoso.Hosting.Web
 		
 		void Disposer ()
 		{
-			_m.Strses_free (_ret_data);
+			_methods.Strses_free (_ret_data);
 		}
 		
 		public IntPtr GetContent ()
 		{
-			return _m.Strses_string (_ret_data);
+			return _methods.Strses_string (_ret_data);
 		}
 
 		public WebHeaderCollection GetResponseHeaders ()
@@ -67,7 +67,7 @@ namespace Virtuoso.Hosting.Web
 
 		public void Write (byte[] data, int offset, int length)
 		{
-			_m.Strses_write (_ret_data, data, offset, length);
+			_methods.Strses_write (_ret_data, data, offset, length);
 		}
 
 		[Conditional("DEBUG")]
@@ -77,7 +77,7 @@ namespace Virtuoso.Hosting.Web
 			}
 		}
 
-		INativeMethods _m;
+		INativeMethods _methods;
 		IntPtr _ret_data;
 		public String _statusLine;
 		public WebHeaderCollection _responseHeaders;
