@@ -116,11 +116,11 @@ namespace ZalnoNo.ADOInstaller
 			InvariantName	= passedResourceManager.BaseName.Substring(0, index);
 			ResourceBase	= passedResourceManager.BaseName + ", " + assemblyName.ToString();
 
-			ProviderDisplayName			= passedResourceManager.GetString("Provider_DisplayName");
-			ProviderShortDisplayName	= passedResourceManager.GetString("Provider_ShortDisplayName");
-			ProviderDescription			= passedResourceManager.GetString("Provider_Description");
-			DataSourceDescription		= passedResourceManager.GetString("DataSource_Description");
-			DataSourceDisplayName		= passedResourceManager.GetString("DataSource_DisplayName");
+			ProviderDisplayName			= passedResourceManager.GetString(Constants.Provider_DisplayName);
+			ProviderShortDisplayName	= passedResourceManager.GetString(Constants.Provider_ShortDisplayName);
+			ProviderDescription			= passedResourceManager.GetString(Constants.Provider_Description);
+			DataSourceDescription		= passedResourceManager.GetString(Constants.DataSource_Description);
+			DataSourceDisplayName		= passedResourceManager.GetString(Constants.DataSource_DisplayName);
 
 			if (ProviderDisplayName == null)
 				throw new InstallException("Missing Provider_DisplayName.");

@@ -89,7 +89,7 @@ namespace ZalnoNo.ADOInstaller
 			providerKey.SetValue ("DisplayName", "Provider_DisplayName, " + _driver.ResourceBase);
 			providerKey.SetValue ("InvariantName", _driver.InvariantName);
 			providerKey.SetValue ("ShortDisplayName", "Provider_ShortDisplayName, " + _driver.ResourceBase);
-			providerKey.SetValue ("Technology", "{77AB9A9D-78B9-4ba7-91AC-873F5338F1D2}");
+			providerKey.SetValue ("Technology", Constants.VSTechnology);
 
 			string provid = "Opl";
 			if (_driver.InvariantName == "ZalnoNo.Data.Virtuoso")
@@ -194,23 +194,23 @@ namespace ZalnoNo.ADOInstaller
 			providerKey.SetValue ("InvariantName", _driver.InvariantName);
 			providerKey.SetValue ("PlatformVersion", "2.0");
 			providerKey.SetValue ("ShortDisplayName", "Provider_ShortDisplayName, " + _driver.ResourceBase);
-			providerKey.SetValue ("Technology", "{77AB9A9D-78B9-4ba7-91AC-873F5338F1D2}");
+			providerKey.SetValue ("Technology", Constants.VSTechnology);
 			RegistryKey supportedObjects = providerKey.CreateSubKey ("SupportedObjects");
 			if (_driver.InvariantName == "ZalnoNo.Data.Virtuoso")
 			{
-				WireDDEX3 (supportedObjects, "IDSRefBuilder", "Microsoft.VisualStudio.Data.Framework.DSRefBuilder", regData.VDFAssembly, null);
+				WireDDEX3 (supportedObjects, "IDSRefBuilder", Constants.VDF_DSRefBuilder, regData.VDFAssembly, null);
 				WireDDEX3 (supportedObjects, "IVsDataAsyncCommand", null, null, null);
 				WireDDEX3 (supportedObjects, "IVsDataCommand", null, null, null);
 				WireDDEX3 (supportedObjects, "IVsDataConnectionProperties", "VirtuosoDataConnectionProperties", _driver.ProviderAssembly, null);
-				WireDDEX3 (supportedObjects, "IVsDataConnectionSupport", "Microsoft.VisualStudio.Data.Framework.AdoDotNet.AdoDotNetConnectionSupport", regData.VDFAssembly, null);
+				WireDDEX3 (supportedObjects, "IVsDataConnectionSupport", Constants.VDF_AdoDotNetConnectionSupport, regData.VDFAssembly, null);
 				WireDDEX3 (supportedObjects, "IVsDataConnectionUIControl", "VirtuosoDataConnectionUIControl", _driver.ProviderAssembly, null);
 				WireDDEX3 (supportedObjects, "IVsDataConnectionUIProperties", "VirtuosoDataConnectionProperties", _driver.ProviderAssembly, null);
 				WireDDEX3 (supportedObjects, "IVsDataMappedObjectConverter", null, null, null);
 				WireDDEX3 (supportedObjects, "IVsDataObjectIdentifierResolver", "VirtuosoDataObjectIdentifierResolver", _driver.ProviderAssembly, null);
-				WireDDEX3 (supportedObjects, "IVsDataObjectSupport", "Microsoft.VisualStudio.Data.Framework.DataObjectSupport", regData.VDFAssembly, "VirtuosoObjectSupport");
+				WireDDEX3 (supportedObjects, "IVsDataObjectSupport", Constants.VDF_DataObjectSupport, regData.VDFAssembly, "VirtuosoObjectSupport");
 				WireDDEX3 (supportedObjects, "IVsDataSourceInformation", "VirtuosoDataSourceInformation", _driver.ProviderAssembly, null);
 				WireDDEX3 (supportedObjects, "IVsDataTransaction", null, null, null);
-				WireDDEX3 (supportedObjects, "IVsDataViewSupport", "Microsoft.VisualStudio.Data.Framework.DataViewSupport", regData.VDFAssembly, "VirtuosoViewSupport");
+				WireDDEX3 (supportedObjects, "IVsDataViewSupport", Constants.VDF_DataViewSupport, regData.VDFAssembly, "VirtuosoViewSupport");
 			}
 			else
 			{
