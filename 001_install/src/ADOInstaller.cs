@@ -303,15 +303,15 @@ namespace ZalnoNo.ADOInstaller {
 	if (node.Name != "add")
 	  continue;
 
-	XmlAttribute 	n2 = node.Attributes["name"];
-	XmlAttribute 	i2 = node.Attributes["invariant"];
-	XmlAttribute 	d2 = node.Attributes["description"];
-	XmlAttribute 	t2 = node.Attributes["type"];
+	XmlAttribute 	name = node.Attributes["name"];
+	XmlAttribute 	invariant = node.Attributes["invariant"];
+	XmlAttribute 	description = node.Attributes["description"];
+	XmlAttribute 	type = node.Attributes["type"];
 
-	if (n2 == null || i2 == null || d2 == null || t2 == null)
+	if (name == null || invariant == null || description == null || type == null)
 	  continue;
 
-	if (n2.InnerText == providerName)
+	if (name.InnerText == providerName)
 	  ourNode = node as XmlElement;
       }
 
@@ -327,25 +327,25 @@ namespace ZalnoNo.ADOInstaller {
 	  Console.WriteLine("Removed existing provider from {0}", _cfg.FilePath);
 	}
       } else if (ourNode != null) {
-	XmlAttribute	n2 = ourNode.Attributes["name"];
-	XmlAttribute	i2 = ourNode.Attributes["invariant"];
-	XmlAttribute	d2 = ourNode.Attributes["description"];
-	XmlAttribute	t2 = ourNode.Attributes["type"];
+	XmlAttribute	name = ourNode.Attributes["name"];
+	XmlAttribute	invariant = ourNode.Attributes["invariant"];
+	XmlAttribute	description = ourNode.Attributes["description"];
+	XmlAttribute	type = ourNode.Attributes["type"];
 
-	if (n2.InnerText != providerName) {
-	  n2.InnerText = providerName;
+	if (name.InnerText != providerName) {
+	  name.InnerText = providerName;
 	  _modified = true;
 	}
-	if (i2.InnerText != driver.InvariantName) {
-	  i2.InnerText = driver.InvariantName;
+	if (invariant.InnerText != driver.InvariantName) {
+	  invariant.InnerText = driver.InvariantName;
 	  _modified = true;
 	}
-	if (d2.InnerText != driver.ProviderDisplayName) {
-	  d2.InnerText = driver.ProviderDisplayName;
+	if (description.InnerText != driver.ProviderDisplayName) {
+	  description.InnerText = driver.ProviderDisplayName;
 	  _modified = true;
 	}
-	if (t2.InnerText != driver.ProviderType) {
-	  t2.InnerText = driver.ProviderType;
+	if (type.InnerText != driver.ProviderType) {
+	  type.InnerText = driver.ProviderType;
 	  _modified = true;
 	}
 	Console.WriteLine("Updated existing provider in {0}", _cfg.FilePath);
