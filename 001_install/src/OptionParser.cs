@@ -214,7 +214,7 @@ namespace ZalnoNo
       return (OptionAttribute[])args.ToArray(typeof(OptionAttribute));
     }
 
-    static Type Unify1(Type t1, Type t2)
+    static Type Unify(Type t1, Type t2)
     {
       if (t1 == null || !t2.IsGenericTypeDefinition)
       {
@@ -258,7 +258,7 @@ namespace ZalnoNo
       }
       else
       {
-        Type u = Unify1(t, typeof(IList<>));
+        Type u = Unify(t, typeof(IList<>));
         if (u != null)
         {
           isList = true;
@@ -266,7 +266,7 @@ namespace ZalnoNo
         }
       }
 
-      Type nt = Unify1(t, typeof(System.Nullable<>));
+      Type nt = Unify(t, typeof(System.Nullable<>));
       if (nt != null)
       {
         t = nt;
@@ -545,9 +545,9 @@ namespace ZalnoNo
           if ("/-+".IndexOf(arg[0]) >= 0)
           {
             // Option
-            string[] let = arg.Substring(1).Split(delim, 2);
-            string optName = let[0];
-            string newValue = let.Length == 1 ? null : let[1];
+            string[] parts = arg.Substring(1).Split(delim, 2);
+            string optName = parts[0];
+            string newValue = parts.Length == 1 ? null : parts[1];
 
             if (newValue == null)
             {
@@ -651,11 +651,11 @@ namespace ZalnoNo
 
                 if (lineStr.Length > 0 && !lineStr.StartsWith(";", StringComparison.OrdinalIgnoreCase) && !lineStr.StartsWith("#", StringComparison.OrdinalIgnoreCase))
                 {
-                  string[] mline = BuildArgvFromString(lineStr);
+                  string[] lineArgs = BuildArgvFromString(lineStr);
 
-                  foreach (string bb in mline)
+                  foreach (string lineArg in lineArgs)
                   {
-                    responseArgs.Add(bb);
+                    responseArgs.Add(lineArg);
                   }
                 }
               }

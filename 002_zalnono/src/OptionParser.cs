@@ -300,7 +300,7 @@ namespace ZalnoNo {
 
 			Type	t;
 			Type[]	a;
-			Type[]	apa = new Type[1];
+			Type[]	typeArgs = new Type[1];
 
 			for (t = t1; t != typeof(object); t = t.BaseType) 
 			{
@@ -309,8 +309,8 @@ namespace ZalnoNo {
 					a = t.GetGenericArguments();
 					if (a.Length == 1) 
 					{
-						apa[0] = a[0];
-						if (t2.MakeGenericType(apa).IsAssignableFrom(t1)) 
+						typeArgs[0] = a[0];
+						if (t2.MakeGenericType(typeArgs).IsAssignableFrom(t1)) 
 						{
 							return a[0];
 						}
