@@ -116,7 +116,7 @@ namespace Virtuoso.Hosting.Web
             Assembly assembly = GetType().Assembly;
             if (!assembly.GlobalAssemblyCache)
             {
-                throw new NotSupportedException(SR.Untranslated("The assembly {0} should be installed in the GAC.", new object[] { Path.GetFileName(assembly.Location) }));
+                throw new NotSupportedException(SR.Untranslated("The assembly {0} should be installed in the GAC.", Path.GetFileName(assembly.Location)));
             }
             Manager.Open();
             GetHost(true);
@@ -148,13 +148,13 @@ namespace Virtuoso.Hosting.Web
             public void Start()
             {
                 HostingEnvironment.RegisterObject(this);
-                Trace.WriteLine(SR.Untranslated("[Appdomain {0} Started]", new object[] { HostingEnvironment.ApplicationID }));
+                Trace.WriteLine(SR.Untranslated("[Appdomain {0} Started]", HostingEnvironment.ApplicationID));
             }
 
             [SuppressMessage("Microsoft.Security", "CA2123:OverrideLinkDemandsShouldBeIdenticalToBase", Justification = "We don't handle stuff differently.")]
             void IRegisteredObject.Stop(bool immediate)
             {
-                Trace.WriteLine(SR.Untranslated("[Appdomain {0} Stopped, Reason={1}]", new object[] { HostingEnvironment.ApplicationID, HostingEnvironment.ShutdownReason }));
+                Trace.WriteLine(SR.Untranslated("[Appdomain {0} Stopped, Reason={1}]", HostingEnvironment.ApplicationID, HostingEnvironment.ShutdownReason));
                 HostingEnvironment.UnregisterObject(this);
             }
 
