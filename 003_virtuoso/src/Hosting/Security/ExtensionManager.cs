@@ -14,19 +14,19 @@ namespace Virtuoso.Hosting.Security
     using System.Collections.Generic;
     public sealed class ExtensionManager : MarshalByRefObject
     {
-        private System.Collections.Generic.Dictionary<string, global::Virtuoso.Hosting.Security.ExtensionManager.BootLoader> _instances;
+        private Dictionary<string, BootLoader> _instances;
         private INativeMethods _methods;
-        private System.Collections.Generic.List<SqlFunctionRegistration> _builtins;
+        private List<SqlFunctionRegistration> _builtins;
 
         [System.Security.SecurityCritical]
-        public void Startup (global::Virtuoso.Hosting.Internal.INativeMethods methods)
+        public void Startup (INativeMethods methods)
         {
-            _instances = new System.Collections.Generic.Dictionary<string, global::Virtuoso.Hosting.Security.ExtensionManager.BootLoader>();
+            _instances = new Dictionary<string, BootLoader>();
             this._methods = methods;
-            _builtins = new System.Collections.Generic.List<SqlFunctionRegistration>();
-            _builtins.Add(global::Virtuoso.Hosting.Internal.SqlFunctionRegistration.Create(methods, "net_load_assembly", new System.Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_load_assembly)));
-            _builtins.Add(global::Virtuoso.Hosting.Internal.SqlFunctionRegistration.Create(methods, "net_unload_domain", new System.Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_unload_domain)));
-            _builtins.Add(global::Virtuoso.Hosting.Internal.SqlFunctionRegistration.Create(methods, "net_gc", new System.Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_gc)));
+            _builtins = new List<SqlFunctionRegistration>();
+            _builtins.Add(SqlFunctionRegistration.Create(methods, "net_load_assembly", new Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_load_assembly)));
+            _builtins.Add(SqlFunctionRegistration.Create(methods, "net_unload_domain", new Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_unload_domain)));
+            _builtins.Add(SqlFunctionRegistration.Create(methods, "net_gc", new Func<global::Virtuoso.Hosting.Internal.SqlFunctionContext, object>(BIF_net_gc)));
         }
 
         [System.Security.SecuritySafeCritical]
@@ -60,7 +60,7 @@ namespace Virtuoso.Hosting.Security
         private object BIF_net_gc (SqlFunctionContext context)
         {
             context.CheckDba();
-            System.GC.Collect(2, System.GCCollectionMode.Forced);
+            GC.Collect(2, GCCollectionMode.Forced);
             return null;
         }
         [SecurityCritical]
@@ -155,11 +155,11 @@ namespace Virtuoso.Hosting.Security
         {
             if (assemblyName == null)
             {
-                throw new System.ArgumentNullException("assemblyName");
+                throw new ArgumentNullException("assemblyName");
             }
             if (domainName == null)
             {
-                throw new System.ArgumentNullException("domainName");
+                throw new ArgumentNullException("domainName");
             }
             BootLoader bl = this.GetBootLoaderForDomain(domainName);
             return bl.LoadExtensionAssembly(assemblyName);
