@@ -30,10 +30,10 @@ namespace Virtuoso.Hosting
 				returnValue.Write (writer);
 				writer.Flush ();
 				int len = (int) stm.Length;
-				byte[] args = new byte[len];
+				byte[] bytes = new byte[len];
 				stm.Position = 0;
-				stm.Read (args, 0, len);
-				return args;
+				stm.Read (bytes, 0, len);
+				return bytes;
 			}
 		}
 	}
