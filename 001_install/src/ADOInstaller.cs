@@ -740,7 +740,7 @@ namespace ZalnoNo.ADOInstaller {
 	/* Do second installation in syswow64 */
 	int pos = cfgFile.IndexOf(@"\Framework64\", StringComparison.InvariantCultureIgnoreCase);
 	if (pos != -1) {
-	  cfgFile = cfgFile.Substring(0, pos) + @"\Framework" + @"\" + cfgFile.Substring(pos + 13);
+	  cfgFile = cfgFile.Substring(0, pos) + @"\Framework\" + cfgFile.Substring(pos + 13);
 
 	  if (File.Exists(cfgFile)) {
 	    mci = new MachineConfigInstaller(cfgFile);
