@@ -202,7 +202,7 @@ namespace ZalnoNo
           {
             if (opt.LongOption == null)
             {
-              opt.LongOption = f.Name.ToLower();
+              opt.LongOption = f.Name.ToLowerInvariant();
             }
             opt.Field = f;
             args.Add(opt);
@@ -221,7 +221,7 @@ namespace ZalnoNo
         throw new System.ArgumentException();
       }
 
-      for (Type t = t1; t != typeof(System.Object); t = t.BaseType)
+      for (Type t = t1; t != null && t != typeof(System.Object); t = t.BaseType)
       {
         if (t.IsGenericType)
         {
@@ -329,7 +329,8 @@ namespace ZalnoNo
         IList list = (IList)fi.GetValue(instance);
         if (list == null)
         {
-          list = (IList)fi.FieldType.GetConstructor(Type.EmptyTypes).Invoke(null);
+          Type listType = fi.FieldType.IsInterface ? typeof(List<>).MakeGenericType(fi.FieldType.GetGenericArguments()) : fi.FieldType;
+          list = (IList)listType.GetConstructor(Type.EmptyTypes).Invoke(null);
           fi.SetValue(instance, list);
         }
         list.Add(v);

@@ -281,7 +281,7 @@ namespace ZalnoNo {
 					{
 						if (option.LongOption == null) 
 						{
-							option.LongOption = f.Name.ToLower(CultureInfo.CurrentCulture);
+							option.LongOption = f.Name.ToLowerInvariant();
 						}
 						option.Field = f;
 						attributes.Add(option);
@@ -302,7 +302,7 @@ namespace ZalnoNo {
 			Type[]	a;
 			Type[]	typeArgs = new Type[1];
 
-			for (t = t1; t != typeof(object); t = t.BaseType) 
+			for (t = t1; t != null && t != typeof(object); t = t.BaseType) 
 			{
 				if (t.IsGenericType) 
 				{
@@ -405,7 +405,8 @@ namespace ZalnoNo {
 				IList	list = (IList) field.GetValue(instance);
 				if (list == null) 
 				{
-					list = (IList) field.FieldType.GetConstructor(Type.EmptyTypes).Invoke(null);
+					Type	listType = field.FieldType.IsInterface ? typeof(List<>).MakeGenericType(field.FieldType.GetGenericArguments()) : field.FieldType;
+					list = (IList) listType.GetConstructor(Type.EmptyTypes).Invoke(null);
 					field.SetValue(instance, list);
 				}
 				list.Add(value);

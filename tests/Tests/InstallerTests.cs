@@ -1,3 +1,6 @@
+extern alias install;
+extern alias ADOInstaller2;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -118,6 +121,31 @@ namespace Tests
             Assert.Equal(1, Run(installer, out output, "/install:" + Provider("VirtuosoProvider"), "/debug:DDEX2,NoGACCheck,NoConfig"));
             Assert.Contains("This driver does not support the requested ADO.NET version", output);
             Assert.Empty(SubKeys(VS9 + @"\DataProviders"));
+        }
+
+        [Theory]
+        [InlineData("install.exe")]
+        [InlineData("ADOInstaller2.exe")]
+        public void OptionNamesDoNotFollowTheCulture(string installer)
+        {
+            _config.Environment["LC_ALL"] = "tr_TR.UTF-8";
+            string output;
+            Assert.Equal(0, Run(installer, out output, "/install:" + Provider("OdbcProvider"), NoChecks));
+            Assert.Single(SubKeys(VS8 + @"\DataProviders"));
+        }
+
+        class Listed1 { [install::ZalnoNo.Option("file", "")] public IList<string> Files; }
+        class Listed2 { [ADOInstaller2::ZalnoNo.Option("file", "")] public IList<string> Files; }
+
+        [Fact]
+        public void AListOptionMayBeDeclaredAsTheListInterface()
+        {
+            var one = new Listed1();
+            var two = new Listed2();
+            install::ZalnoNo.OptionParser.ParseOptions(one, new[] { "/files:a", "/files:b" });
+            ADOInstaller2::ZalnoNo.OptionParser.ParseOptions(two, new[] { "/files:a", "/files:b" });
+            Assert.Equal(new[] { "a", "b" }, one.Files);
+            Assert.Equal(new[] { "a", "b" }, two.Files);
         }
 
         [Theory]
