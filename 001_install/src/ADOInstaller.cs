@@ -384,8 +384,13 @@ namespace ZalnoNo.ADOInstaller {
     bool RemoveADORegistry(RegistryKey vsBase) {
       RegistryKey products = vsBase.OpenSubKey("DataProviders", true);
       RegistryKey sources = vsBase.OpenSubKey("DataSources", true);
-      if (products == null || sources == null)
+      if (products == null || sources == null) {
+	if (products != null)
+	  products.Close();
+	if (sources != null)
+	  sources.Close();
 	return false;
+      }
 
       foreach (string guid in products.GetSubKeyNames()) {
 	RegistryKey info = products.OpenSubKey(guid, false);
@@ -520,6 +525,8 @@ namespace ZalnoNo.ADOInstaller {
 
     bool CreateADO3Registry(RegistryKey vsBase) {
 
+      if (_driver.InvariantName != "ZalnoNo.Data.Virtuoso")
+	throw new NotSupportedException();
       if (!RemoveADORegistry(vsBase)) {
 	Console.WriteLine("DDEX3 registry not found - skipped");
 	return false;
@@ -601,14 +608,17 @@ namespace ZalnoNo.ADOInstaller {
       foreach (string vsKey in keySet) {
 	RegistryKey vsBase = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + vsKey, true);
 	if (vsBase != null && vsBase.GetValue("InstallDir") != null) {
-	  res = installer(vsBase);
-	  vsBase.Close();
+	  using (vsBase)
+	    res = installer(vsBase);
 	} else {
+	  if (vsBase != null)
+	    vsBase.Close();
 	  vsBase = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\" + vsKey, true);
 	  if (vsBase != null && vsBase.GetValue("InstallDir") != null) {
-	    res = installer(vsBase);
+	    using (vsBase)
+	      res = installer(vsBase);
+	  } else if (vsBase != null)
 	    vsBase.Close();
-	  }
 	}
       }
       return res;

@@ -26,7 +26,13 @@ namespace ZalnoNo.ADOInstaller
 			RegistryKey dataProviders = vsBase.OpenSubKey (@"DataProviders", true);
 			RegistryKey dataSources = vsBase.OpenSubKey (@"DataSources", true);
 			if (dataProviders == null || dataSources == null)
+			{
+				if (dataProviders != null)
+					dataProviders.Close();
+				if (dataSources != null)
+					dataSources.Close();
 				return false;
+			}
 
 			bool removed = false;
 			foreach (string subKey in dataProviders.GetSubKeyNames())
@@ -172,6 +178,8 @@ namespace ZalnoNo.ADOInstaller
 
 		private bool CreateADO3Registry (RegistryKey vsBase, Constants.RegistrationData regData)
 		{
+			if (_driver.InvariantName != "ZalnoNo.Data.Virtuoso")
+				throw new System.NotSupportedException();
 			if (!RemoveADORegistry (vsBase, regData))
 			{
 				Console.WriteLine ("DDEX3 registry not found - skipped.");
@@ -253,16 +261,20 @@ namespace ZalnoNo.ADOInstaller
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey (@"SOFTWARE\" + key, true);
 				if (registryKey != null && registryKey.GetValue ("InstallDir") != null)
 				{
-					ok = installer (registryKey, regData);
-					registryKey.Close();
+					using (registryKey)
+						ok = installer (registryKey, regData);
 					continue;
 				}
+				if (registryKey != null)
+					registryKey.Close();
 				registryKey = Registry.LocalMachine.OpenSubKey (@"SOFTWARE\Wow6432Node\" + key, true);
 				if (registryKey != null && registryKey.GetValue ("InstallDir") != null)
 				{
-					ok = installer (registryKey, regData);
-					registryKey.Close();
+					using (registryKey)
+						ok = installer (registryKey, regData);
 				}
+				else if (registryKey != null)
+					registryKey.Close();
 			}
 			return ok;
 		}

@@ -121,6 +121,13 @@ namespace Tests
             Assert.Equal(1, Run(installer, out output, "/install:" + Provider("VirtuosoProvider"), "/debug:DDEX2,NoGACCheck,NoConfig"));
             Assert.Contains("This driver does not support the requested ADO.NET version", output);
             Assert.Empty(SubKeys(VS9 + @"\DataProviders"));
+
+            // Only the Virtuoso provider has DDEX 3 objects: another ADO 3 provider keeps its earlier registration
+            var earlier = VS9 + @"\DataProviders\{0A}";
+            _config.CreateKey(earlier);
+            File.WriteAllText(Path.Combine(_config.Key(earlier), "values.xml"), "<values><value name=\"\" type=\"string\">Test Generic Provider</value></values>");
+            Assert.Equal(1, Run(installer, out output, "/install:" + Provider("GenericProvider"), NoChecks));
+            Assert.Equal(new[] { "{0a}" }, SubKeys(VS9 + @"\DataProviders"));
         }
 
         [Theory]

@@ -1,0 +1,1 @@
+namespace ZalnoNo.Data.GenericClient { public class OPLFactory { } }
