@@ -354,7 +354,10 @@ namespace Virtuoso.Hosting.Internal
 
                 foreach (string id in appDomainIds)
                 {
-                    UnloadAppDomainInternal(id, false);
+                    if (_instances[id].CanUnload)
+                    {
+                        UnloadAppDomainInternal(id, false);
+                    }
                 }
             }
         }

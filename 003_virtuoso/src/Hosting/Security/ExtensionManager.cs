@@ -281,7 +281,7 @@ namespace Virtuoso.Hosting.Security
                         }
                         catch (Exception ex)
                         {
-                            throw new TypeLoadException(SR.Untranslated("Assembly `{0}' failed to initialize ({1})", export.Value.GetType().Assembly, ex.Message));
+                            throw new TypeLoadException(SR.Untranslated("Assembly `{0}' failed to initialize ({1})", export.IsValueCreated ? export.Value.GetType().Assembly : null, ex.Message));
                         }
                     }
                 }
